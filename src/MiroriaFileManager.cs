@@ -26,7 +26,7 @@ namespace CordovaApp.Windows
         private const string MANIFEST_CALLBACK = "manifestCallback";
         private const string SWUPDATE_CALLBACK = "swUpdateCallback";
         private const string SWCANCEL_CALLBACK = "swCancelCallback";
-        private const string REDIRECT_URL = "https://downloads.example/software/es2classic.txt";
+        private static string REDIRECT_URL { get { return System.Configuration.ConfigurationManager.AppSettings["RedirectUrl"]; } }
         private const string DEV_SW_MANIFEST_URL = "https://downloads-dev.example/software/es2release.xml";
 
         private const int REDIRECT_TIMEOUT = 15000;

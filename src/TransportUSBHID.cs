@@ -247,6 +247,7 @@ namespace CordovaApp.Windows
       // The handler is attached only after Connect succeeds, so a failed open leaves no
       // subscription behind.
       device.DataReceived += new HIDDevice.DataReceviedHandler(HIDDevice_DataRecevied);
+      device.DataWithTimestampsReceived += new HIDDevice.DataReceviedHandler(DataWithTimestampsReceived);
 
       // Send it to the connected 
       _Connected[device.PathName] = device;
@@ -275,6 +276,7 @@ namespace CordovaApp.Windows
       // Stop reading the device
       //
       existing.DataReceived -= new HIDDevice.DataReceviedHandler(HIDDevice_DataRecevied);
+      existing.DataWithTimestampsReceived -= new HIDDevice.DataReceviedHandler(DataWithTimestampsReceived);
 
       //
       // Disconnect
