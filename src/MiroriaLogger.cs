@@ -81,8 +81,8 @@ namespace CordovaApp.Windows
 
         private void StopDiscovery()
         {
+            // The USB watcher only listens, and keeps running so that an unplugged logger is seen.
             _BLE.StopDiscovering();
-            _USB.StopWatching();
             _WiFi.StopDiscovering();
         }
 

@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using CordovaApp.Windows;
+using HidSharp;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -30,6 +31,8 @@ namespace CordovaApp.Tests
 
         static TestPage()
         {
+            // HidSharp reports the tests' own USB devices.
+            typeof(DeviceList).GetProperty("Local").SetValue(null, USBTests.Local, null);
             CordovaWebView.mRunJs = s => { lock (_Scripts) { _Scripts.Add(s); Monitor.PulseAll(_Scripts); } return null; };
             // The UI thread must not touch this class's statics while this constructor runs.
             ManualResetEvent Shown = new ManualResetEvent(false);

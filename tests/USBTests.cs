@@ -52,6 +52,16 @@ namespace CordovaApp.Tests
       protected override void Dispose(bool Disposing) { Input.CompleteAdding(); base.Dispose(Disposing); }
     }
 
+    // The devices HidSharp reports to the watcher: TestPage makes it the local list.
+    internal class TestDeviceList : DeviceList
+    {
+      public List<Device> Devices = new List<Device>();
+      public override IEnumerable<Device> GetAllDevices() { lock (Devices) { return Devices.ToArray(); } }
+      public override bool AreDriversBeingInstalled { get { return false; } }
+    }
+
+    internal static readonly TestDeviceList Local = new TestDeviceList();
+
     // Raises one of the transport's HIDWatcher events as the watcher would.
     static void Raise(TransportUSBHID Transport, string Event, HIDDevice Device)
     {
@@ -119,6 +129,25 @@ namespace CordovaApp.Tests
       Assert.Equal(new[] { "disconnected " + Plain, "removed " + Plain }, Events);
       Assert.Equal(0.0, Transport.SendReport(Plain, new byte[1]));
       Assert.False(Transport.ConnectToDevice(Plain));
+    }
+
+    // Through the module as CordovaModules.Initialise registers it: a connected logger that is
+    // unplugged reaches the connect callback as disconnected, then the list callback as removed.
+    [Fact]
+    public void ConnectedLoggerUnpluggedIsDisconnectedThenRemoved()
+    {
+      TestDevice Device = new TestDevice("/dev/hidraw-test", 0);
+      lock (Local.Devices) { Local.Devices.Add(Device); }
+      string List = TestPage.Exec("MiroriaLogger", "getLoggerList", "[]");
+      string Details = TestPage.Json(TestPage.WaitFor(List, "\"loggerName\":\"Test logger\""));
+      string Connect = TestPage.Exec("MiroriaLogger", "connect", "[" + Details + "]");
+      TestPage.WaitFor(Connect, "'true'");
+
+      lock (Local.Devices) { Local.Devices.Remove(Device); }
+      Local.RaiseChanged();
+
+      Assert.Contains("\"loggerAddress\":\"/dev/hidraw-test\"", TestPage.WaitFor(Connect, "],false);"));
+      Assert.Contains("\"loggerAddress\":\"/dev/hidraw-test\"", TestPage.WaitFor(List, "\"loggerPresent\":\"false\""));
     }
 
     // An HID1 input report gives its payload to USBDataReceived, then a timestamped record of it

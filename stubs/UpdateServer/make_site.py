@@ -31,5 +31,5 @@ with tempfile.TemporaryDirectory() as work:
     with zipfile.ZipFile(os.path.join(site, "es2update.zip"), "w") as z:
         z.comment = b"Stand-in for the software update package"
         z.write(exe, "ES2Installer.exe")
-        z.writestr("EasySense2.msi", "Stand-in for the EasySense2 installer package\n")
+        z.writestr("EasySense2.msi", "Stand-in for the installer package\n")
 print(base + "es2classic.txt")
