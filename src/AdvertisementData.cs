@@ -126,10 +126,10 @@ namespace CordovaApp.Windows
         private void Parse16BitUUIDS(byte[] Data, ref string[] UUIDS)
         {
             // Each entry is two bytes, low byte first. An odd data length makes the last Data[i +
-            // 1] read fail, so Parse returns false.
+            // 1] read fail, so Parse returns false. Entries are added after those of earlier records.
             int Count = Data.Length / 2;
-            UUIDS = new string[Count];
-            int Index = 0;
+            int Index = UUIDS.Length;
+            Array.Resize(ref UUIDS, Index + Count);
             for (int i = 0; i < Data.Length; i += 2)
             {
                 int UUID = Data[i + 1] * 256 + Data[i];
@@ -138,15 +138,16 @@ namespace CordovaApp.Windows
                 ActualUUID = ActualUUID.Replace("????", UUID4Chars);
                 UUIDS[Index++] = ActualUUID;
             }
+            _UUIDS128BitValid = true;
         } 
 
         private void Parse128BitUUIDS(byte[] Data, ref string[] UUIDS)
         {
             // Each entry is 16 bytes. A trailing partial entry makes Array.Copy throw, so Parse
-            // returns false.
+            // returns false. Entries are added after those of earlier records.
             int Count = Data.Length / 16;
-            UUIDS = new string[Count];
-            int Index = 0;
+            int Index = UUIDS.Length;
+            Array.Resize(ref UUIDS, Index + Count);
             for (int i = 0; i < Data.Length; i += 16)
             {
                 byte[] UUIDBytes = new byte[16];

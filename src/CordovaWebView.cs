@@ -43,8 +43,8 @@ namespace CordovaApp.Windows
         }
 
         /// <summary>
-        /// Any navigation whose last URL segment ends in ".pdf" is cancelled, so the embedded
-        /// browser never leaves the bundled page for a PDF.
+        /// Any navigation whose last URL segment ends in ".pdf", in any case, is cancelled, so the
+        /// embedded browser never leaves the bundled page for a PDF.
         /// </summary>
         private void onNavigate(Object sender, System.Windows.Forms.WebBrowserNavigatingEventArgs e)
         {
@@ -52,7 +52,7 @@ namespace CordovaApp.Windows
 
             string[] segs = e.Url.Segments;
             string leaf = segs[segs.Length-1];
-            if (leaf.EndsWith(".pdf"))
+            if (leaf.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase))
             {
                 e.Cancel = true;
             }
@@ -76,9 +76,10 @@ namespace CordovaApp.Windows
         public void onDocumentCompleted(Object sender,
             System.Windows.Forms.WebBrowserDocumentCompletedEventArgs e)
         {
-            // The interval is 10000 ms, although the field name says 5 seconds. Each completed
-            // document adds another Tick handler to the same timer.
+            // The interval is 10000 ms, although the field name says 5 seconds. A document that
+            // completes again leaves one Tick handler on the timer.
             m_5sTimer.Interval = 10000;
+            m_5sTimer.Tick -= new EventHandler(onTimer);
             m_5sTimer.Tick += new EventHandler(onTimer);
             m_5sTimer.Start();
             // The channels are fired in this order (native, cordova, connection, device) so page
@@ -145,14 +146,14 @@ namespace CordovaApp.Windows
         public static void callbackError(string callback_id, bool keep_callback, string result)
         {
             if (result == null) result = "null";
-            runJS(string.Format(@"window.cordova.callbackError('{0}',{{status:'{1}',keepCallback:'{2}',message:{3}}});",
+            runJS(string.Format(@"window.cordova.callbackError('{0}',{{status:'{1}',keepCallback:{2},message:{3}}});",
                 callback_id, 9, keep_callback ? "true" : "false", result));
         }
 
         public static void fireDocumentEvent(string type, Object data, bool noDetach)
         {
-            runJS(string.Format(@"window.cordova.fireDocumentEvent('{0}','{1}','{2}');",
-                type, data, noDetach));
+            runJS(string.Format(@"window.cordova.fireDocumentEvent('{0}',{1},{2});",
+                type, new JavaScriptSerializer().Serialize(data), noDetach ? "true" : "false"));
         }
 
         public void onTimer(Object sender, EventArgs e)

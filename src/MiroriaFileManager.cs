@@ -212,7 +212,7 @@ namespace CordovaApp.Windows
             }
             catch (Exception)
             {
-                // Just ignore.
+                FileSaveError(callbackId);
             }
         }
 
@@ -499,6 +499,10 @@ namespace CordovaApp.Windows
 
                     CordovaWebView.cordovaByteArraySuccess(callbackId, false, binaryData);
                 }
+                else
+                {
+                    FileOpenError(callbackId);
+                }
             }
             else
             {
@@ -624,7 +628,7 @@ namespace CordovaApp.Windows
                 string data = ReadFile(Filename);
 
                 Dictionary<string, string> FileData = new Dictionary<string, string>();
-                FileData.Add("filename", Filename);
+                FileData.Add("filename", System.IO.Path.GetFileName(Filename));
                 FileData.Add("contents", data);
 
                 string result = this.GetJsonSerializer().Serialize(FileData);
@@ -785,7 +789,7 @@ namespace CordovaApp.Windows
         {
             if (_TimeoutTImer != null)
             {
-                _TimeoutTImer.Change(Timeout.Infinite, Timeout.Infinite);
+                _TimeoutTImer.Dispose();
             }
         }
 

@@ -62,9 +62,8 @@ namespace CordovaApp.Windows
                                         {ADVERT_SMART_SERVICE_UUID, MIRORIA_SMART}};
 
     /// <summary>
-    /// Returns false, changing nothing, unless both "service" and "characteristic" are present.
-    /// Registering a service UUID that is already in _Protocols throws, and by then it has already
-    /// been added to _AdvertUUIDS.
+    /// Returns false, changing nothing, unless both "service" and "characteristic" are present and
+    /// the service UUID is not yet in _Protocols.
     /// </summary>
     public static Boolean AddProtocol(Dictionary<string, Object> ProtocolIds, string Protocol)
     {
@@ -97,6 +96,11 @@ namespace CordovaApp.Windows
         charUUID = (string)retObj;
       }
       else
+      {
+        return false;
+      }
+
+      if (_Protocols.ContainsKey(advUUID))
       {
         return false;
       }

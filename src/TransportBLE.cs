@@ -201,7 +201,8 @@ namespace CordovaApp.Windows
 		private void StartConnectTimer()
 		{
 			// This is a one-shot timer with no period. ConnectTimeout runs on a thread pool thread
-			// once CONNECTION_TIMEOUT (5000 ms) has passed.
+			// once CONNECTION_TIMEOUT (5000 ms) has passed. A previous timer is stopped first.
+			StopConnectTimer();
 			_ConnectTimer = new System.Threading.Timer(ConnectTimeout, null, CONNECTION_TIMEOUT, Timeout.Infinite); 
 		}
 
@@ -285,8 +286,11 @@ namespace CordovaApp.Windows
 		private void BluetoothDeviceDisconnected(object sender, BlueToothPort.DisconnectEventArgs e)
 		{
 			// The disconnected peripheral is removed from _Connected here, so later lookups by
-			// handle or address fail for it.
+			// handle or address fail for it. A partly received packet on the handle is dropped, so
+			// a later connection reusing the handle starts afresh.
 			BluetoothPeripheral BTP = GetConnectedWithHandle(e.Handle, true);
+			MIRORIAPacket Partial;
+			_RxPackets.TryRemove(e.Handle, out Partial);
 			if (BTP != null)
 			{
 				// The interval is set to 0 before the handler is unsubscribed.

@@ -34,8 +34,6 @@ namespace CordovaApp.Windows
     public TransportUSBHID()
     {
       _Found = new ConcurrentDictionary<string, HIDDevice>();
-      // Nothing in this class ever adds to this bag, so the duplicate check in USBLoggerAdded
-      // finds no match and every added event is announced.
       _Announced = new ConcurrentBag<string>();
       _Connected = new ConcurrentDictionary<string, HIDDevice>();
 
@@ -132,9 +130,8 @@ namespace CordovaApp.Windows
       // Javascript code presents the address for connection
       //
       Device.ConnectionDetails = conn;
-      // An index assignment rather than Add, so a device reported twice replaces the earlier entry
-      // instead of throwing.
       _Found[conn.LoggerAddress] = Device;
+      _Announced.Add(conn.LoggerAddress);
 
       if (USBLoggerFound != null)
       {
@@ -161,6 +158,7 @@ namespace CordovaApp.Windows
       //
       // Cleanup our data
       //
+      _Announced = new ConcurrentBag<string>(_Announced.Where(name => name != Device.PathName));
       dev = GetFoundDevice(Device.PathName, true);
       if (dev == null)
       {

@@ -210,8 +210,7 @@ namespace CordovaApp.Windows
     }
 
     /// <summary>
-    /// Assumes the address is still in _Found. If discovery restarted and cleared it, the next line
-    /// throws NullReferenceException.
+    /// A reply for an address no longer in _Found, as after discovery restarted, is ignored.
     /// </summary>
     private void TCPStatusRequest(object sender,
                                   string Address,
@@ -223,6 +222,10 @@ namespace CordovaApp.Windows
       // will contain the most up to dte information
       //
       LoggerConnection Details = GetFoundDetails(Address, false);
+      if (Details == null)
+      {
+        return;
+      }
       Details.ConnectionDetails.LoggerStatus = Status;
 
       //
@@ -406,11 +409,11 @@ namespace CordovaApp.Windows
     }
 
     /// <summary>
-    /// Each call makes a new timer without disposing the previous one. StopConnectionTimer reaches
-    /// only the latest.
+    /// Each call stops the previous timer before making a new one, so only the latest can fire.
     /// </summary>
     private void StartConnectionTimer()
     {
+      StopConnectionTimer();
       //
       // This timer fires once only by specifying -1 for the interval
       //
@@ -528,6 +531,10 @@ namespace CordovaApp.Windows
     public void SetAggregationInterval(string Address, Int32 Interval)
     {
       var d = GetConnectedDetails(Address, false);
+      if (d == null)
+      {
+        return;
+      }
       d.TCPConnection.PacketAggregator.SetInterval(Interval);
     }
 

@@ -84,8 +84,7 @@ namespace CordovaApp.Windows
             _PacketID = (int)Bytes[0];
             // For example 0x85 gives fragment number 5 with the last flag set.
             _FragmentNumber = (int)Bytes[1] & LAST_FRAGMENT_MASK;
-            // _LastFragment is only ever set, never cleared, so reusing one object for another
-            // parse can keep a stale true.
+            _LastFragment = false;
             if (((int)Bytes[1] & LAST_FRAGMENT_FLAG) == LAST_FRAGMENT_FLAG)
             {
                 _LastFragment = true;

@@ -47,7 +47,7 @@ namespace CordovaApp.Tests
             TestPage.Form.Invoke((Action)(() => TestPage.Form.Deliver(ref m)));
 
             string Opened = TestPage.WaitFor(Handler, "contents");
-            Assert.Contains("\"filename\":\"" + File + "\",\"contents\":\"second instance", Opened);
+            Assert.Contains("\"filename\":\"" + Path.GetFileName(File) + "\",\"contents\":\"second instance", Opened);
             Marshal.FreeHGlobal(Cds.lpData);
             Marshal.FreeHGlobal(LParam);
         }

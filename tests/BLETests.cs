@@ -61,6 +61,7 @@ namespace CordovaApp.Tests
         {
             AdvertisementData Data = new AdvertisementData(Hex("020106" + Record));
             Assert.True(Data.Parse());
+            Assert.True(Data.UUIDS128BitValid);
             Assert.Equal(new[] { UUID }, Data.UUIDS128Bit);
         }
 
@@ -92,6 +93,16 @@ namespace CordovaApp.Tests
             Assert.Equal("None", ProtocolsBLE.GetPackaging(Service));
             Assert.Equal("custom", ProtocolsBLE.GetProtocolType(Service));
             Assert.True(ProtocolsBLE.IsNotificationUUID(Service, "BBBB"));
+        }
+
+        [Fact]
+        public void ProtocolDetailsRefuseAServiceAlreadyRegisteredAndKeepTheFirst()
+        {
+            String Service = Guid.NewGuid().ToString().ToUpper();
+            Assert.True(ProtocolDetailsBLE.AddProtocol(new Dictionary<String, Object> { { "service", Service }, { "characteristic", "AAAA" } }, "first"));
+            Assert.False(ProtocolDetailsBLE.AddProtocol(new Dictionary<String, Object> { { "service", Service }, { "characteristic", "BBBB" } }, "second"));
+            Assert.False(ProtocolDetailsBLE.IsCharacteristicUUIDKnown("BBBB"));
+            Assert.Equal("first", ProtocolDetailsBLE.GetBLEProtocol(Service));
         }
 
         [Fact]

@@ -87,6 +87,7 @@ namespace CordovaApp.Tests
             string Name = Guid.NewGuid() + ".bin";
             Assert.EndsWith("[true],false);", Run("saveBinaryFile", "[\"" + Name + "\",[\"bin\"],\"AQID/w==\"]"));
             Assert.Equal(new byte[] { 1, 2, 3, 255 }, TestPage.Bytes(Run("openBinaryFile", "[\"" + Name + "\",[\"bin\"]]")));
+            Assert.Contains("callbackError", Run("openBinaryFile", "[\"missing" + Name + "\",[\"bin\"]]"));
         }
 
         [Fact]

@@ -87,6 +87,12 @@ namespace CordovaApp.Tests
                 Assert.Contains("\"loggerProtocol\":\"gp\"", Details);
 
                 string Connect = ConnectAndEcho(Details);
+                // The link is lost half way through a packet; the next connection gets whole ones.
+                Dongle.StandardInput.WriteLine("drop");
+                Dongle.StandardInput.Flush();
+                TestPage.WaitFor(Connect, "],false);");
+                List = TestPage.Exec("MiroriaLogger", "getLoggerList", "[]");
+                Connect = ConnectAndEcho(TestPage.Json(TestPage.WaitFor(List, "\"loggerName\":\"BLE Logger\"")));
                 Assert.Contains("'true','1',[null]", TestPage.WaitFor(TestPage.Exec("MiroriaLogger", "disconnect", "[\"" + Address(Details) + "\"]")));
                 Assert.Contains("],false);", TestPage.WaitFor(Connect, "],false);"));
             }

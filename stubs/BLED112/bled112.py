@@ -4,6 +4,7 @@
 # It answers the commands the driver sends, advertises while discovering, serves the logger's
 # GATT table, and echoes each whole MIRORIA packet written to the characteristic back as
 # notifications. Usage: bled112.py PTY (the far end of the pty pair); prints "ready" once open.
+# Standard input: the line "drop" loses the link while the logger is half way through a packet.
 import os, select, struct, sys, time
 
 ADDRESS = bytes([0xCC, 0xBB, 0xAA, 0x80, 0x07, 0x00])  # least significant byte first
@@ -104,6 +105,15 @@ class Dongle:
             elif handle == 3:
                 self.written(data)
 
+    def drop(self):
+        # The first fragment of a two-fragment packet goes out, then the link is lost (0x0208,
+        # supervision timeout).
+        if self.connected:
+            self.connected = False
+            f = bytes([0x55, 0x00]) + bytes(18)
+            self.send(True, 4, 5, struct.pack("<BHBB", CONN, 3, 1, len(f)) + f)
+            self.send(True, 3, 4, struct.pack("<BH", CONN, 0x0208))
+
     def written(self, data):
         # MIRORIA fragment: packet id, last flag (bit 7) with fragment number, payload. Once the
         # last one arrives the packet's fragments go back as notifications when enabled.
@@ -126,8 +136,16 @@ def main():
     print("ready", flush=True)
     buf = b""
     last = 0.0
+    inputs = [fd, sys.stdin]
     while True:
-        if select.select([fd], [], [], 0.1)[0]:
+        ready = select.select(inputs, [], [], 0.1)[0]
+        if sys.stdin in ready:
+            line = sys.stdin.readline()
+            if not line:
+                inputs.remove(sys.stdin)
+            elif line.strip() == "drop":
+                dongle.drop()
+        if fd in ready:
             buf += os.read(fd, 4096)
             while len(buf) >= 4:
                 n = (buf[0] & 7) << 8 | buf[1]
