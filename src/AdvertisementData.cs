@@ -76,7 +76,7 @@ namespace CordovaApp.Windows
                         case BGBase.ADType.Shortened_Local_Name:
                             ParseShortLocalName(Data);
                             break;
-                        case BGBase.ADType.Compete_Local_Name:
+                        case BGBase.ADType.Complete_Local_Name:
                             ParseCompleteLocalName(Data);
                             break;
                         case BGBase.ADType.Incomplete_List_Of_16Bit_Service_UUID:

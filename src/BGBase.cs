@@ -20,7 +20,7 @@ namespace CordovaApp.Windows
             Incomplete_List_Of_128Bit_Service_UUID = 0x06,
             Complete_List_Of_128Bit_Service_UUID = 0x07,
             Shortened_Local_Name = 0x08,
-            Compete_Local_Name = 0x09
+            Complete_Local_Name = 0x09
         }
 
         public enum GapDiscoverMode : byte

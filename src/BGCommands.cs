@@ -60,12 +60,12 @@ namespace CordovaApp.Windows
             return true;
         }
 
-        public static Boolean AtributeClient_ReadByGroupType(Byte Connection, UInt16 Start, UInt16 End, UInt16 UUID)
+        public static Boolean AttributeClient_ReadByGroupType(Byte Connection, UInt16 Start, UInt16 End, UInt16 UUID)
         {
             return Accepted(BlueToothPort.SendCommand(true, BGBase.CLASS_ATTCLIENT, 1, Connection, Start, End, BGBase.LengthPrefixed(BitConverter.GetBytes(UUID))), 1);
         }
 
-        public static Boolean AtributeClient_ReadByType(Byte Connection, UInt16 Start, UInt16 End, UInt16 UUID)
+        public static Boolean AttributeClient_ReadByType(Byte Connection, UInt16 Start, UInt16 End, UInt16 UUID)
         {
             return Accepted(BlueToothPort.SendCommand(true, BGBase.CLASS_ATTCLIENT, 2, Connection, Start, End, BGBase.LengthPrefixed(BitConverter.GetBytes(UUID))), 1);
         }

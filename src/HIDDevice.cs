@@ -21,10 +21,10 @@ namespace CordovaApp.Windows
       HID1
     }
 
-    public delegate void DataReceviedHandler(object sender, byte[] Data);
+    public delegate void DataReceivedHandler(object sender, byte[] Data);
 
-    public event DataReceviedHandler DataReceived;
-    public event DataReceviedHandler DataWithTimestampsReceived;
+    public event DataReceivedHandler DataReceived;
+    public event DataReceivedHandler DataWithTimestampsReceived;
 
     private HidDevice _Device;
     private HidStream _Stream;
@@ -152,7 +152,7 @@ namespace CordovaApp.Windows
         Array.Copy(Report, Start, Payload, 0, Length);
 
         // Copied first: Disconnect may unsubscribe from another thread meanwhile.
-        DataReceviedHandler Handler = DataReceived;
+        DataReceivedHandler Handler = DataReceived;
         if (Handler != null)
         {
           Handler(this, Payload);
@@ -164,7 +164,7 @@ namespace CordovaApp.Windows
     private void PacketsAvailable(object sender, EventArgs e)
     {
       byte[] Packets = _PacketAggregator.GetPacketsWithTimestamps();
-      DataReceviedHandler Handler = DataWithTimestampsReceived;
+      DataReceivedHandler Handler = DataWithTimestampsReceived;
       if ((Handler != null) && (Packets.Length > 0))
       {
         Handler(this, Packets);

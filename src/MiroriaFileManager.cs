@@ -45,7 +45,7 @@ namespace CordovaApp.Windows
         private WebClient _Client;
         private string _TempFile;
         private Version _CurrentVersion;
-        private System.Threading.Timer _TimeoutTImer;
+        private System.Threading.Timer _TimeoutTimer;
         private XmlDocument _Manifest;
         private bool _IsDevChannel;
 
@@ -87,10 +87,10 @@ namespace CordovaApp.Windows
             bool ReadAsBinary = false;
             if (arg.Count > 1)
             {
-                string[] asReadBInary = arg[1];
-                if (asReadBInary != null)
+                string[] asReadBinary = arg[1];
+                if (asReadBinary != null)
                 {
-                    ReadAsBinary = Boolean.Parse(asReadBInary[0]);
+                    ReadAsBinary = Boolean.Parse(asReadBinary[0]);
                 }
             }
 
@@ -782,14 +782,14 @@ namespace CordovaApp.Windows
 
         private void StartTimeout(int Period)
         {
-            _TimeoutTImer = new System.Threading.Timer(TimeoutTick, null, Period, Timeout.Infinite);
+            _TimeoutTimer = new System.Threading.Timer(TimeoutTick, null, Period, Timeout.Infinite);
         }
 
         private void StopTimeout()
         {
-            if (_TimeoutTImer != null)
+            if (_TimeoutTimer != null)
             {
-                _TimeoutTImer.Dispose();
+                _TimeoutTimer.Dispose();
             }
         }
 

@@ -94,7 +94,7 @@ namespace CordovaApp.Windows
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new CordvaAppForm(args));
+            Application.Run(new CordovaAppForm(args));
         }
     }
 }

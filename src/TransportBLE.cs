@@ -280,7 +280,7 @@ namespace CordovaApp.Windows
 			// This reads primary service declarations (0x2800) over the whole handle range
 			// 0x0001-0xFFFF. The results arrive through AttributeFound, and the end arrives
 			// through ProcedureComplete.
-			if (!BGCommands.AtributeClient_ReadByGroupType(BTP.ConnectionHandle, 0x0001, 0xFFFF, 0x2800)) { }
+			if (!BGCommands.AttributeClient_ReadByGroupType(BTP.ConnectionHandle, 0x0001, 0xFFFF, 0x2800)) { }
 		}
 
 		private void BluetoothDeviceDisconnected(object sender, BlueToothPort.DisconnectEventArgs e)
@@ -362,7 +362,7 @@ namespace CordovaApp.Windows
 			ThisPeripheral.DiscoveryStatus = BluetoothPeripheral.DiscoveryState.CharacteristicDiscovery;
 			// 0x2803 is the characteristic declaration type, searched only within this service's
 			// handle range.
-			if (!BGCommands.AtributeClient_ReadByType(ThisPeripheral.ConnectionHandle, ThisService.StartHandle, ThisService.EndHandle, 0x2803)) { }
+			if (!BGCommands.AttributeClient_ReadByType(ThisPeripheral.ConnectionHandle, ThisService.StartHandle, ThisService.EndHandle, 0x2803)) { }
 			return;
 		}
 

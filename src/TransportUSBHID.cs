@@ -244,8 +244,8 @@ namespace CordovaApp.Windows
       }
       // The handler is attached only after Connect succeeds, so a failed open leaves no
       // subscription behind.
-      device.DataReceived += new HIDDevice.DataReceviedHandler(HIDDevice_DataRecevied);
-      device.DataWithTimestampsReceived += new HIDDevice.DataReceviedHandler(DataWithTimestampsReceived);
+      device.DataReceived += new HIDDevice.DataReceivedHandler(HIDDevice_DataReceived);
+      device.DataWithTimestampsReceived += new HIDDevice.DataReceivedHandler(DataWithTimestampsReceived);
 
       // Send it to the connected 
       _Connected[device.PathName] = device;
@@ -273,8 +273,8 @@ namespace CordovaApp.Windows
       //
       // Stop reading the device
       //
-      existing.DataReceived -= new HIDDevice.DataReceviedHandler(HIDDevice_DataRecevied);
-      existing.DataWithTimestampsReceived -= new HIDDevice.DataReceviedHandler(DataWithTimestampsReceived);
+      existing.DataReceived -= new HIDDevice.DataReceivedHandler(HIDDevice_DataReceived);
+      existing.DataWithTimestampsReceived -= new HIDDevice.DataReceivedHandler(DataWithTimestampsReceived);
 
       //
       // Disconnect
@@ -473,7 +473,7 @@ namespace CordovaApp.Windows
       }
     }
 
-    private void HIDDevice_DataRecevied(Object sender, Byte[] RxPacket)
+    private void HIDDevice_DataReceived(Object sender, Byte[] RxPacket)
     {
       var d = sender as HIDDevice;
 

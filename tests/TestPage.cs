@@ -19,7 +19,7 @@ namespace CordovaApp.Tests
     /// </summary>
     static class TestPage
     {
-        public class PageForm : CordvaAppForm
+        public class PageForm : CordovaAppForm
         {
             public PageForm() : base(new string[0]) { }
             public void Deliver(ref Message m) { WndProc(ref m); }

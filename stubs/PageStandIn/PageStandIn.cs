@@ -18,7 +18,7 @@ namespace CordovaApp.PageStandIn
         static void Main(string[] args)
         {
             CordovaWebView.mRunJs = RunJs;
-            CordvaAppForm Form = new CordvaAppForm(args);
+            CordovaAppForm Form = new CordovaAppForm(args);
             Form.Shown += (s, e) =>
             {
                 foreach (Control c in Form.Controls)

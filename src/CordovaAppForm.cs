@@ -9,11 +9,11 @@ namespace CordovaApp.Windows
     /// The main window. Its title is the process name, which a second instance uses to find it
     /// and pass on the file it was started with.
     /// </summary>
-    public class CordvaAppForm : Form
+    public class CordovaAppForm : Form
     {
         private CordovaWebView _WebView;
 
-        public CordvaAppForm(string[] args)
+        public CordovaAppForm(string[] args)
         {
             Text = Process.GetCurrentProcess().ProcessName;
             ClientSize = new System.Drawing.Size(1024, 768);
