@@ -17,7 +17,7 @@ namespace CordovaApp.Windows
         /// </summary>
         protected static CordovaWebView mView;
         protected string fileName = "null";
-        private System.Windows.Forms.Timer m_5sTimer = new System.Windows.Forms.Timer();
+        private System.Windows.Forms.Timer m_TestTimer = new System.Windows.Forms.Timer();
 
         /// <summary>
         /// The first command-line argument, if any, is taken as the file to open and is also
@@ -76,12 +76,11 @@ namespace CordovaApp.Windows
         public void onDocumentCompleted(Object sender,
             System.Windows.Forms.WebBrowserDocumentCompletedEventArgs e)
         {
-            // The interval is 10000 ms, although the field name says 5 seconds. A document that
-            // completes again leaves one Tick handler on the timer.
-            m_5sTimer.Interval = 10000;
-            m_5sTimer.Tick -= new EventHandler(onTimer);
-            m_5sTimer.Tick += new EventHandler(onTimer);
-            m_5sTimer.Start();
+            // A document that completes again leaves one Tick handler on the timer.
+            m_TestTimer.Interval = 10000;
+            m_TestTimer.Tick -= new EventHandler(onTimer);
+            m_TestTimer.Tick += new EventHandler(onTimer);
+            m_TestTimer.Start();
             // The channels are fired in this order (native, cordova, connection, device) so page
             // code waiting on deviceready runs last, after the bridge is ready.
             runJS(@"cordova.require('cordova/channel').onNativeReady.fire();");

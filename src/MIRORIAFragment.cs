@@ -50,7 +50,7 @@ namespace CordovaApp.Windows
         private const int LAST_FRAGMENT_FLAG = 128;
 
         // Mask for fragment number in second byte of fragment
-        private const int LAST_FRAGMENT_MASK = 127;
+        private const int FRAGMENT_NUMBER_MASK = 127;
 
         // Length of fragment header
         private const int FRAGMENT_HEADER_LENGTH = 2;
@@ -83,7 +83,7 @@ namespace CordovaApp.Windows
             _RawBytes = Bytes;
             _PacketID = (int)Bytes[0];
             // For example 0x85 gives fragment number 5 with the last flag set.
-            _FragmentNumber = (int)Bytes[1] & LAST_FRAGMENT_MASK;
+            _FragmentNumber = (int)Bytes[1] & FRAGMENT_NUMBER_MASK;
             _LastFragment = false;
             if (((int)Bytes[1] & LAST_FRAGMENT_FLAG) == LAST_FRAGMENT_FLAG)
             {
