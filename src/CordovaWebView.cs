@@ -130,7 +130,7 @@ namespace CordovaApp.Windows
             // callback_id, or invalid script in result, will break the call. A null result is sent
             // as the literal null.
             runJS(string.Format(@"window.cordova.callbackFromNative('{0}','{1}','{2}',[{3}],{4});",
-                callback_id, "true", 1, result, keep_callback ? "true" : "false"));
+                callback_id, "true", (int)CordovaCallbackStatus.OK, result, keep_callback ? "true" : "false"));
         }
 
         public static void cordovaByteArraySuccess(string callback_id, bool keep_callback, byte[] result)
@@ -146,7 +146,7 @@ namespace CordovaApp.Windows
         {
             if (result == null) result = "null";
             runJS(string.Format(@"window.cordova.callbackError('{0}',{{status:'{1}',keepCallback:{2},message:{3}}});",
-                callback_id, 9, keep_callback ? "true" : "false", result));
+                callback_id, (int)CordovaCallbackStatus.ERROR, keep_callback ? "true" : "false", result));
         }
 
         public static void fireDocumentEvent(string type, Object data, bool noDetach)

@@ -81,16 +81,16 @@ namespace CordovaApp.Windows
             // Keeps a reference to the caller's array, so later changes to it show through
             // RawBytes.
             _RawBytes = Bytes;
-            _PacketID = (int)Bytes[0];
+            _PacketID = Bytes[0];
             // For example 0x85 gives fragment number 5 with the last flag set.
-            _FragmentNumber = (int)Bytes[1] & FRAGMENT_NUMBER_MASK;
+            _FragmentNumber = Bytes[1] & FRAGMENT_NUMBER_MASK;
             _LastFragment = false;
-            if (((int)Bytes[1] & LAST_FRAGMENT_FLAG) == LAST_FRAGMENT_FLAG)
+            if ((Bytes[1] & LAST_FRAGMENT_FLAG) == LAST_FRAGMENT_FLAG)
             {
                 _LastFragment = true;
             }
-            _Payload = new byte[Bytes.Length - 2];
-            Array.Copy(Bytes, 2, _Payload, 0, _Payload.Length);
+            _Payload = new byte[Bytes.Length - FRAGMENT_HEADER_LENGTH];
+            Array.Copy(Bytes, FRAGMENT_HEADER_LENGTH, _Payload, 0, _Payload.Length);
             _FragmentValid = true;
         }
 
@@ -101,7 +101,7 @@ namespace CordovaApp.Windows
             _FragmentNumber = FragmentNumber;
             _PacketID = PacketID;
             _LastFragment = LastFragment;
-            _RawBytes = new byte[2 + _Payload.Length];
+            _RawBytes = new byte[FRAGMENT_HEADER_LENGTH + _Payload.Length];
             // Casting to byte keeps only the low 8 bits, so IDs above 255 wrap.
             _RawBytes[0] = (byte)_PacketID;
             // Fragment numbers above 127 spill into the flag bit, so 128 with LastFragment false
@@ -111,7 +111,7 @@ namespace CordovaApp.Windows
             {
                 _RawBytes[1] |= LAST_FRAGMENT_FLAG;
             }
-            Array.Copy(_Payload, 0, _RawBytes, 2, _Payload.Length);
+            Array.Copy(_Payload, 0, _RawBytes, FRAGMENT_HEADER_LENGTH, _Payload.Length);
             _FragmentValid = true;
         }
     }

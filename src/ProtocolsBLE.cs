@@ -236,9 +236,8 @@ namespace CordovaApp.Windows
             // given.
             if (Raw.Length == 4)
             {
-                string result = Raw;
                 retVal = BLANK_UUID;
-                retVal = retVal.Replace("????", result);
+                retVal = retVal.Replace("????", Raw);
             }
             else if (Raw.Length == 8)
             {

@@ -181,8 +181,8 @@ namespace CordovaApp.Windows
     {
       int iPos = 0;
 
-      VID = (ushort)0;
-      PID = (ushort)0;
+      VID = 0;
+      PID = 0;
 
       iPos = Id.IndexOf("vid_");
       if (iPos == -1)

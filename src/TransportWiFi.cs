@@ -415,19 +415,19 @@ namespace CordovaApp.Windows
     {
       StopConnectionTimer();
       //
-      // This timer fires once only by specifying -1 for the interval
+      // This timer fires once only by specifying Timeout.Infinite for the interval
       //
       _ConnectTimer = new System.Threading.Timer(ConnectTimeout,
                                                  null,
                                                  TransportWiFi.CONNECTION_TIMEOUT,
-                                                 -1);
+                                                 Timeout.Infinite);
     }
 
     private void StopConnectionTimer()
     {
       if (_ConnectTimer != null)
       {
-        _ConnectTimer.Change(-1, -1);
+        _ConnectTimer.Change(Timeout.Infinite, Timeout.Infinite);
       }
     }
 
