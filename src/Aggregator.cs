@@ -14,6 +14,8 @@ namespace CordovaApp.Windows
     {
         public event EventHandler PacketsAvailable;
 
+        private static readonly DateTime EPOCH = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+
         private String _ID;
         private MemoryStream _Pending;
         private Int32 _Interval;
@@ -32,6 +34,14 @@ namespace CordovaApp.Windows
             _Pending = new MemoryStream();
             _Interval = 0;
             _Lock = new Object();
+        }
+
+        /// <summary>
+        /// A record's timestamp for a UTC time.
+        /// </summary>
+        public static Double Timestamp(DateTime Utc)
+        {
+            return (Utc - EPOCH).TotalMilliseconds;
         }
 
         public void SetInterval(Int32 Interval)

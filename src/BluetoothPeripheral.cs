@@ -13,7 +13,6 @@ namespace CordovaApp.Windows
 
         // Characteristic properties bit for notify.
         private const Byte PROPERTY_NOTIFY = 0x10;
-        private static readonly DateTime EPOCH = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
         public class BLEService
         {
@@ -166,12 +165,12 @@ namespace CordovaApp.Windows
         /// </summary>
         public Double GetTimestampNow()
         {
-            return (DateTime.UtcNow - EPOCH).TotalMilliseconds;
+            return Aggregator.Timestamp(DateTime.UtcNow);
         }
 
         public Double GetConnectionTime()
         {
-            return (_ConnectTime.ToUniversalTime() - EPOCH).TotalMilliseconds;
+            return Aggregator.Timestamp(_ConnectTime.ToUniversalTime());
         }
     }
 }

@@ -116,7 +116,7 @@ namespace CordovaApp.Windows
 
     public double GetTimestampNow()
     {
-      return (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
+      return Aggregator.Timestamp(DateTime.UtcNow);
     }
 
     public double GetConnectionTime()

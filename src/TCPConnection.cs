@@ -55,7 +55,7 @@ namespace CordovaApp.Windows
       _Client = new TcpClient();
       _Client.Connect(_RemoteAddress, _Port);
       _Stream = _Client.GetStream();
-      _ConnectTime = GetTimestampNow();
+      _ConnectTime = Aggregator.Timestamp(DateTime.UtcNow);
       Thread Reader = new Thread(ReadMessages);
       Reader.IsBackground = true;
       Reader.Start();
@@ -88,11 +88,6 @@ namespace CordovaApp.Windows
       return _ConnectTime;
     }
 
-    private double GetTimestampNow()
-    {
-      return (DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
-    }
-
     /// <summary>
     /// Hands on message after message until a read fails or the socket ends (a handler's failure
     /// ends it too). Unless Close ended it, a socket that IsSocketConnected finds gone raises
@@ -111,7 +106,7 @@ namespace CordovaApp.Windows
           {
             DataReceived(_Transport, new DataReceivedArgs(_PacketAggregator.ID, Message));
           }
-          _PacketAggregator.AddPacketWithTimestamp(Message, GetTimestampNow());
+          _PacketAggregator.AddPacketWithTimestamp(Message, Aggregator.Timestamp(DateTime.UtcNow));
         }
       }
       catch
