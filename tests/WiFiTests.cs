@@ -32,6 +32,8 @@ namespace CordovaApp.Tests
         // A logger that answers the first who's-there, then nothing
         Logger.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         Logger.Client.Bind(new IPEndPoint(IPAddress.Any, DHGUDPClient.LOGGER_PORT));
+        // Set once the transport has taken the reply in: it then asks the logger for its status.
+        ManualResetEvent Found = new ManualResetEvent(false);
         Task.Run(() =>
         {
           IPEndPoint From = null;
@@ -40,6 +42,10 @@ namespace CordovaApp.Tests
           }
           Byte[] Reply = Encoding.ASCII.GetBytes(String.Format(DHGUDPClient.LOGGER_REPLY, "L", "gp", DHGUDPClient.LOGGER_PORT));
           Logger.Send(Reply, Reply.Length, From);
+          while (Encoding.ASCII.GetString(Logger.Receive(ref From)) != DHGUDPClient.CONNECT_REQUEST)
+          {
+          }
+          Found.Set();
         });
 
         TransportWiFi Transport = new TransportWiFi();
@@ -48,6 +54,7 @@ namespace CordovaApp.Tests
         Transport.WiFiLoggerConnectionFailed += (s, d) => { Failed = d; Done.Set(); };
         Transport.StartDiscovering();
         Transport.StopDiscovering();
+        Assert.True(Found.WaitOne(8000));
         Stopwatch Watch = Stopwatch.StartNew();
         Assert.True(Transport.ConnectToDevice(new MiroriaConnection { LoggerTransport = "WiFi", LoggerAddress = "127.0.0.1", LoggerPresent = "true" }));
         Assert.True(Done.WaitOne(8000));
