@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Resources;
 using System.Threading.Tasks;
 using System.Collections.Concurrent;
@@ -210,7 +211,8 @@ namespace CordovaApp.Windows
     }
 
     /// <summary>
-    /// A reply for an address no longer in _Found, as after discovery restarted, is ignored.
+    /// A reply for an address no longer in _Found, as after discovery restarted, or already
+    /// announced, as when repeated adverts asked more than once, is ignored.
     /// </summary>
     private void TCPStatusRequest(object sender,
                                   string Address,
@@ -222,9 +224,13 @@ namespace CordovaApp.Windows
       // will contain the most up to dte information
       //
       LoggerConnection Details = GetFoundDetails(Address, false);
-      if (Details == null)
+      lock (_Announced)
       {
-        return;
+        if ((Details == null) || _Announced.Contains(Address))
+        {
+          return;
+        }
+        _Announced.Add(Address);
       }
       Details.ConnectionDetails.LoggerStatus = Status;
 
@@ -237,7 +243,6 @@ namespace CordovaApp.Windows
       //
       // Don't need to find this object again so announce the logger found
       //
-      _Announced.Add(Details.ConnectionDetails.LoggerAddress);
       if (WiFiLoggerFound != null)
       {
         WiFiLoggerFound(this, Details.ConnectionDetails);

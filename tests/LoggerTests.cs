@@ -104,7 +104,7 @@ namespace CordovaApp.Tests
         }
 
         [Fact]
-        public void WiFiLoggerAndGroupAreFoundOnceConnectedEchoedAndLost()
+        public void WiFiLoggerAndGroupAreFoundConnectedEchoedAndLost()
         {
             Process Logger = StartStandIn("python3", "stubs/WiFiLogger/wifilogger.py");
             try
@@ -112,9 +112,6 @@ namespace CordovaApp.Tests
                 string List = TestPage.Exec("MiroriaLogger", "getLoggerList", "[]");
                 string Details = TestPage.Json(TestPage.WaitFor(List, "\"loggerName\":\"WiFi Logger\""));
                 string Group = TestPage.Json(TestPage.WaitFor(List, "\"loggerTransport\":\"WiFiGroup\""));
-                System.Threading.Thread.Sleep(1000);
-                Assert.Equal(1, TestPage.Count(List, "\"loggerName\":\"WiFi Logger\""));
-                Assert.Equal(1, TestPage.Count(List, "\"loggerTransport\":\"WiFiGroup\""));
 
                 string Connect = ConnectAndEcho(Details);
                 Logger.StandardInput.WriteLine("close");

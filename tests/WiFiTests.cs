@@ -66,6 +66,59 @@ namespace CordovaApp.Tests
     }
 
     [Fact]
+    public void ALoggerWhoseStatusRepliesComeLateAndItsGroupAreFoundOnce()
+    {
+      using (UdpClient Logger = new UdpClient())
+      {
+        // A logger and group that answer each broadcast at once, but the logger's status only after three requests for it
+        Logger.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        Logger.Client.Bind(new IPEndPoint(IPAddress.Any, DHGUDPClient.LOGGER_PORT));
+        ManualResetEvent Replied = new ManualResetEvent(false);
+        Task.Run(() =>
+        {
+          List<IPEndPoint> Asking = new List<IPEndPoint>();
+          while (Asking.Count < 3)
+          {
+            IPEndPoint From = null;
+            string Message = Encoding.ASCII.GetString(Logger.Receive(ref From));
+            Byte[] Reply = Encoding.ASCII.GetBytes(String.Format(DHGUDPClient.LOGGER_REPLY, "L", "gp", DHGUDPClient.LOGGER_PORT));
+            if (Message == DHGUDPClient.WHOS_THERE)
+            {
+              Logger.Send(Reply, Reply.Length, From);
+            }
+            else if (Message == DHGUDPClient.GROUP_REQUEST)
+            {
+              Byte[] Group = Encoding.ASCII.GetBytes(String.Format(DHGUDPClient.GROUP_REPLY, "G", "5000", "OnDemand"));
+              Logger.Send(Group, Group.Length, From);
+            }
+            else if (Message == DHGUDPClient.CONNECT_REQUEST)
+            {
+              Asking.Add(From);
+            }
+          }
+          Byte[] Status = Encoding.ASCII.GetBytes(String.Format(DHGUDPClient.CONNECT_REPLY, "5000", "OnDemand"));
+          foreach (IPEndPoint To in Asking)
+          {
+            Logger.Send(Status, Status.Length, To);
+          }
+          Replied.Set();
+        });
+
+        TransportWiFi Transport = new TransportWiFi();
+        int Found = 0;
+        int Groups = 0;
+        Transport.WiFiLoggerFound += (s, d) => Interlocked.Increment(ref Found);
+        Transport.NewGroupDetailsReceived += (s, d) => Interlocked.Increment(ref Groups);
+        Transport.StartDiscovering();
+        Assert.True(Replied.WaitOne(8000));
+        Thread.Sleep(500);
+        Assert.Equal(1, Found);
+        Assert.Equal(1, Groups);
+        Transport.Shutdown();
+      }
+    }
+
+    [Fact]
     public async Task MessagesCarryALengthPrefixBothWays()
     {
       TcpListener Listener = new TcpListener(IPAddress.Loopback, 0);
