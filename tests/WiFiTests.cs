@@ -77,18 +77,18 @@ namespace CordovaApp.Tests
         Task.Run(() =>
         {
           List<IPEndPoint> Asking = new List<IPEndPoint>();
+          Byte[] Reply = Encoding.ASCII.GetBytes(String.Format(DHGUDPClient.LOGGER_REPLY, "L", "gp", DHGUDPClient.LOGGER_PORT));
+          Byte[] Group = Encoding.ASCII.GetBytes(String.Format(DHGUDPClient.GROUP_REPLY, "G", "5000", "OnDemand"));
           while (Asking.Count < 3)
           {
             IPEndPoint From = null;
             string Message = Encoding.ASCII.GetString(Logger.Receive(ref From));
-            Byte[] Reply = Encoding.ASCII.GetBytes(String.Format(DHGUDPClient.LOGGER_REPLY, "L", "gp", DHGUDPClient.LOGGER_PORT));
             if (Message == DHGUDPClient.WHOS_THERE)
             {
               Logger.Send(Reply, Reply.Length, From);
             }
             else if (Message == DHGUDPClient.GROUP_REQUEST)
             {
-              Byte[] Group = Encoding.ASCII.GetBytes(String.Format(DHGUDPClient.GROUP_REPLY, "G", "5000", "OnDemand"));
               Logger.Send(Group, Group.Length, From);
             }
             else if (Message == DHGUDPClient.CONNECT_REQUEST)
